@@ -23,7 +23,7 @@ class CalveTo {
     [DllImport("user32.dll")] static extern bool PostMessage(IntPtr h, uint msg, IntPtr w, IntPtr l);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc cb, IntPtr l);
     [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr h);
-    [DllImport("user32.dll")] static extern int  GetWindowTextW(IntPtr h, StringBuilder s, int n);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int  GetWindowTextW(IntPtr h, StringBuilder s, int n);
     delegate bool EnumProc(IntPtr h, IntPtr l);
     const uint WM_INPUTLANGCHANGEREQUEST = 0x0050, KLF_ACTIVATE = 0x00000001;
     const uint HKL_EN_US = 0x04090409;
@@ -113,7 +113,7 @@ class CalveTo {
     static void Main(string[] args) {
         try { Console.OutputEncoding = Encoding.UTF8; } catch { }
         string dir = AppDomain.CurrentDomain.BaseDirectory;
-        if (!dir.EndsWith("\\")) dir += "\\";
+        if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString())) dir += Path.DirectorySeparatorChar;
         _logPath = dir + "launcher.log";
         string exe = dir + GAME_EXE;
 
