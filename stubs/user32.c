@@ -2,10 +2,8 @@
    X display that DISPLAY names. A top-level X window is a window; its handle is the
    X window id. Mono loads this as libuser32.so from beside CalveTo.exe. */
 #include <stdint.h>
-#include <stdlib.h>
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
-#include <X11/Xutil.h>
 
 typedef int (*EnumProc)(void *h, void *l);
 
