@@ -46,7 +46,7 @@ class CalveTo {
 
     static bool SwitchToEnglish(IntPtr hwnd) {
         IntPtr hkl = LoadKeyboardLayout("00000409", KLF_ACTIVATE);
-        if (hkl == IntPtr.Zero) hkl = new IntPtr((long)HKL_EN_US);
+        if (hkl == IntPtr.Zero) hkl = new IntPtr(HKL_EN_US);
         uint tid; GetWindowThreadProcessId(hwnd, out tid);
         for (int i = 0; i < 6; i++) {
             PostMessage(hwnd, WM_INPUTLANGCHANGEREQUEST, IntPtr.Zero, hkl);
@@ -70,7 +70,7 @@ class CalveTo {
     [DllImport("imm32.dll")] static extern IntPtr ImmGetContext(IntPtr hWnd);
 
     static bool DetachIME(IntPtr hwnd) {
-        uint gameTid; uint p; gameTid = GetWindowThreadProcessId(hwnd, out p);
+        uint p; uint gameTid = GetWindowThreadProcessId(hwnd, out p);
         uint myTid = GetCurrentThreadId();
         bool attached = false;
         try { attached = AttachThreadInput(myTid, gameTid, true); } catch { }
